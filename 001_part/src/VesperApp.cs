@@ -13,8 +13,9 @@ using Microsoft.Win32;
 // Rounded / shadowed / snapping window (borderless, DWM), real taskbar icon.
 static class VesperApp {
   public const string Version = "1.4";
-  public const string Site = "https://chat-host.example/";
-  public const string Url = Site + "?app=windows&v=" + Version;
+  // VESPER_SITE points the app at another server, such as one on this machine
+  public static readonly string Site = Environment.GetEnvironmentVariable("VESPER_SITE") ?? "https://chat-host.example/";
+  public static readonly string Url = Site + "?app=windows&v=" + Version;
 
   public static string Home {
     get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Vesper"); }
