@@ -182,9 +182,12 @@ public class JobTests {
     Directory.CreateDirectory(Path.Combine(home, "Microsoft/Edge/Application"));
     foreach (string browser in new[] { @"Microsoft\Edge\Application\msedge.exe", "Microsoft/Edge/Application/msedge.exe" })
       File.Copy("/bin/echo", Path.Combine(home, browser));
-    string output = Run(home, App, "--edge");
-    Assert.Contains("--app=" + Site + "?app=windows&v=1.4 --user-data-dir=" + Local(home, "Vesper/profile") + " --window-size=1240,860", output);
+    string opened = "--app=" + Site + "?app=windows&v=1.4 --user-data-dir=" + Local(home, "Vesper/profile") + " --window-size=1240,860";
+    Assert.Contains(opened, Run(home, App, "--edge"));
     Assert.True(Directory.Exists(Local(home, "Vesper/profile")));
+    // a web view that can't start (its data folder can't be made) falls back to the same browser window
+    File.WriteAllText(Local(home, "Vesper/webview"), "");
+    Assert.Contains(opened, Run(home, App, ""));
   }
 
   [Fact]

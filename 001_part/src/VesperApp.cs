@@ -45,7 +45,7 @@ static class VesperApp {
       Process.Start(url);
   }
 
-  static void EdgeApp() {
+  public static void EdgeApp() {
     string exe = FindBrowser();
     if (exe == null) { Process.Start(Url); return; }
     string data = Path.Combine(Home, "profile");
@@ -150,7 +150,7 @@ class MainWindow : Form {
 
     web = new WebView2 { Dock = DockStyle.Fill, DefaultBackgroundColor = Color.FromArgb(7, 7, 8) };
     Controls.Add(web);
-    Load += async (o, e) => await Start();
+    Load += async (o, e) => { try { await Start(); } catch (Exception) { Close(); VesperApp.EdgeApp(); } }; // no web view runtime -> the browser
     Resize += delegate { Padding = new Padding(WindowState == FormWindowState.Maximized ? 0 : EDGE); Tell(); }; // frame only when restored
     FormClosing += delegate {
       try {

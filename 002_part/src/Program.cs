@@ -230,7 +230,7 @@ internal class Setup : Form {
                 k.SetValue("QuietUninstallString", "\"" + exe + "\" --uninstall --quiet");
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord); k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
                 // EstimatedSize is read by Windows in kilobytes.
-                k.SetValue("EstimatedSize", 300, RegistryValueKind.DWord);
+                k.SetValue("EstimatedSize", 1300, RegistryValueKind.DWord);
                 k.SetValue("URLInfoAbout", "https://vesper.example/about");
             }
         }
