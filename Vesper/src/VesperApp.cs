@@ -138,12 +138,12 @@ class MainWindow : Form {
     Padding = new Padding(EDGE);            // the frame around everything
     StartPosition = FormStartPosition.Manual;
     MinimumSize = new Size(560, 420);
-    Rectangle wa = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
+    Rectangle wa = Screen.PrimaryScreen.WorkingArea;
     Bounds = new Rectangle(wa.X + (wa.Width - 1240) / 2, wa.Y + (wa.Height - 860) / 2, Math.Min(1240, wa.Width), Math.Min(860, wa.Height));
     try {
       string[] p = File.ReadAllText(BoundsFile).Split(',');
       Rectangle saved = new Rectangle(int.Parse(p[0]), int.Parse(p[1]), int.Parse(p[2]), int.Parse(p[3]));
-      if (System.Windows.Forms.Screen.AllScreens.Length > 0 && System.Array.Exists(System.Windows.Forms.Screen.AllScreens, s => s.WorkingArea.IntersectsWith(saved))) Bounds = saved;
+      if (Screen.AllScreens.Length > 0 && Array.Exists(Screen.AllScreens, s => s.WorkingArea.IntersectsWith(saved))) Bounds = saved;
       if (p.Length > 4 && p[4] == "max") WindowState = FormWindowState.Maximized;
     } catch {}
     try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch {}
@@ -191,13 +191,13 @@ class MainWindow : Form {
   protected override void OnLoad(EventArgs e) {
     // when the window is maximized, never cover the taskbar - Windows clamps the
     // maximized bounds to the current monitor's work area
-    MaximizedBounds = System.Windows.Forms.Screen.FromHandle(Handle).WorkingArea;
+    MaximizedBounds = Screen.FromHandle(Handle).WorkingArea;
     base.OnLoad(e);
   }
   protected override void OnMove(EventArgs e) {
     try {
-      Rectangle wa = System.Windows.Forms.Screen.FromHandle(Handle).WorkingArea;
-      MaximizedBounds = new Rectangle(wa.X - System.Windows.Forms.Screen.FromHandle(Handle).Bounds.X, wa.Y - System.Windows.Forms.Screen.FromHandle(Handle).Bounds.Y, wa.Width, wa.Height);
+      Rectangle wa = Screen.FromHandle(Handle).WorkingArea;
+      MaximizedBounds = new Rectangle(wa.X - Screen.FromHandle(Handle).Bounds.X, wa.Y - Screen.FromHandle(Handle).Bounds.Y, wa.Width, wa.Height);
     } catch {}
     base.OnMove(e);
   }
