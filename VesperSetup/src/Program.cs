@@ -176,7 +176,7 @@ internal class Setup : Form {
         bar.Visible = true;
         // The desktop checkbox is read here on the UI thread because the worker thread below must
         // not touch controls.
-        var err = (string)null; var deskK = desk.Checked;
+        string err = null; bool desktop = desk.Checked;
         var steps = new[] {
             "Copying Vesper…", "Adding it to the Start menu…", "Registering with Windows…", "Done"
         };
@@ -184,7 +184,7 @@ internal class Setup : Form {
             // Runs on a worker thread, so each step report is marshalled back with BeginInvoke
             // before touching controls. Step i moves the bar target to (i+1)/4, so step 0 shows
             // 25% and step 3 shows 100%; Math.Min keeps a higher index on the last label.
-            try { Install(dir, shortcuts, registry, deskK, i => BeginInvoke((Action)(() => { status.Text = steps[Math.Min(i, 3)]; want = (i + 1) / 4f; }))); }
+            try { Install(dir, shortcuts, registry, desktop, i => BeginInvoke((Action)(() => { status.Text = steps[Math.Min(i, 3)]; want = (i + 1) / 4f; }))); }
             catch (Exception ex) { err = ex.Message; }
         });
         // On failure the buttons are re-enabled so the user can retry or cancel, while the
